@@ -11,6 +11,8 @@ namespace DaldaVo.IR;
 /// </summary>
 public static class IrJson
 {
+	public const string Version = "0.2.0";
+
 	/// <summary>
 	/// Built once and made read-only. All calls share it, and mutating it throws.
 	/// </summary>

@@ -1,4 +1,3 @@
-using DaldaVo.Core.Radio;
 
 namespace DaldaVo.Core.Crs;
 
