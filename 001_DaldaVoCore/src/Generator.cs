@@ -70,8 +70,9 @@ public abstract class Generator<TParams> : IGenerator where TParams : class, new
         foreach (var prop in typeof(TParams).GetProperties(BindingFlags.Public | BindingFlags.Instance))
         {
             if (prop.GetCustomAttribute<RangeAttribute>() is not { } range) continue;
-            var value = prop.GetValue(p);
-            if (value is not null && !range.IsValid(value))
+            // Compared as doubles: an int [Range] would round a double value before comparing.
+            if (prop.GetValue(p) is { } value && Convert.ToDouble(value, CultureInfo.InvariantCulture) is var v
+                && (v < Convert.ToDouble(range.Minimum, CultureInfo.InvariantCulture) || v > Convert.ToDouble(range.Maximum, CultureInfo.InvariantCulture)))
                 throw new GeneratorException(string.Create(CultureInfo.InvariantCulture,
                     $"Tham số '{JsonNamingPolicy.CamelCase.ConvertName(prop.Name)}' = {value} ngoài khoảng [{range.Minimum}, {range.Maximum}]."));
         }

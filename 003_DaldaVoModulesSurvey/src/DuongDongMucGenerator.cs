@@ -19,7 +19,7 @@ public sealed class DuongDongMucGenerator : Generator<DuongDongMucParams>
         Name: "Đường đồng mức",
         Category: "Trắc địa",
         Description: "Dựng lưới tam giác (TIN) từ điểm đo có cao độ và nội suy đường đồng mức con/cái theo khoảng cao đều.",
-        Input: GeneratorInput.Survey,
+        Input: GeneratorInput.Points,
         Keywords: ["dong muc", "contour", "tin", "dia hinh"]);
 
     protected override void Build(

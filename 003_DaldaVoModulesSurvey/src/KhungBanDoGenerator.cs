@@ -21,7 +21,7 @@ public sealed class KhungBanDoGenerator : Generator<KhungBanDoParams>
         "Khung bản đồ",
         "Trắc địa",
         "Vẽ khung trong/khung ngoài bao phạm vi đo, tên bản đồ, tỷ lệ, ghi chú hệ tọa độ, đơn vị và ngày lập.",
-        GeneratorInput.PointsOrNone,
+        GeneratorInput.PointsOptional,
         ["khung ban do", "khung ten", "title block", "frame"]);
 
     protected override void Build(KhungBanDoParams p, GenerateContext context, IrDocument doc, string groupId)

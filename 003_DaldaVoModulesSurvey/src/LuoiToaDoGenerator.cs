@@ -42,7 +42,7 @@ public sealed class LuoiToaDoGenerator : Generator<LuoiToaDoParams>
         Name: "Lưới tọa độ",
         Category: "Trắc địa",
         Description: "Vẽ lưới tọa độ chữ thập hoặc đường kẻ theo tỷ lệ, ghi giá trị X (Bắc) và Y (Đông) ở mép khung.",
-        Input: GeneratorInput.SurveyOptional,
+        Input: GeneratorInput.PointsOptional,
         Keywords: ["luoi toa do", "grid", "khung luoi"]);
 
     protected override void Build(
@@ -113,7 +113,7 @@ public sealed class LuoiToaDoGenerator : Generator<LuoiToaDoParams>
                 Value = Format(x),
                 Position = new IrPoint3(x, bounds.MinY - textH * 1.5, 0),
                 Height = textH,
-                Align = IrTextAlign.TopCenter,
+                Align = IrTextAlign.Center,
                 Layer = p.Layer, GroupId = groupId,
             });
 
@@ -123,7 +123,7 @@ public sealed class LuoiToaDoGenerator : Generator<LuoiToaDoParams>
                 Value = Format(y),
                 Position = new IrPoint3(bounds.MinX - textH, y - textH / 2, 0),
                 Height = textH,
-                Align = IrTextAlign.MiddleRight,
+                Align = IrTextAlign.Right,
                 Layer = p.Layer, GroupId = groupId,
             });
     }

@@ -28,7 +28,7 @@ public sealed class TrienDiemGenerator : Generator<TrienDiemParams>
         "Triển điểm đo",
         "Trắc địa",
         "Triển các điểm đo từ file tọa độ (Tên, X, Y, H, Mã) thành ký hiệu điểm kèm ghi chú tên, cao độ, mã theo tỷ lệ bản đồ.",
-        GeneratorInput.RequiredPoints,
+        GeneratorInput.Points,
         ["trien diem", "diem do", "toa do", "csv", "toan dac", "survey points"]);
 
     protected override void Build(TrienDiemParams p, GenerateContext context, IrDocument doc, string groupId)
