@@ -63,9 +63,9 @@ namespace MIVELIA.StandaloneInstaller
                     int currentEntry = 0;
                     if (onProgress != null) onProgress(3, "Đang chuẩn bị trích xuất tệp...");
 
-                    // The trailing backslash stops C:\App from accepting C:\AppX\... as inside the
+                    // The trailing separator stops C:\App from accepting C:\AppX\... as inside the
                     // root.
-                    string root = targetDir.TrimEnd('\\') + "\\";
+                    string root = targetDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     foreach (ZipArchiveEntry entry in archive.Entries)
                     {
                         currentEntry++;

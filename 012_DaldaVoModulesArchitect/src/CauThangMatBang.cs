@@ -14,7 +14,7 @@ public sealed class CauThangMatBangGenerator : Generator<CauThangParams>
         "Mặt bằng cầu thang",
         "Kiến trúc",
         "Vẽ mặt bằng cầu thang 3 đoạn (đoạn 1, đoạn 2, đoạn 3) với chiếu nghỉ phẳng hoặc bậc chéo, đường bao, mũi tên hướng lên và số bậc. Port từ THA (lệnh THAMB).",
-        GeneratorInput.Single, ["cau thang", "mat bang", "stair", "tha", "thamb"], "THA");
+        GeneratorInput.None, ["cau thang", "mat bang", "stair", "tha", "thamb"], "THA");
 
     protected override void Check(CauThangParams p)
     {

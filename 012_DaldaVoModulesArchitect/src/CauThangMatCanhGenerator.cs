@@ -43,7 +43,7 @@ public sealed class CauThangMatCanhGenerator : Generator<CauThangMatDungParams>
         "Mặt cạnh cầu thang",
         "Kiến trúc",
         "Vẽ mặt cạnh cầu thang 3 đoạn: bậc đoạn 1 và đoạn 3, profile đoạn 2, số bậc và bản bê tông chiếu nghỉ. Mặc định đặt bên phải mặt đứng như lệnh THAMDMC. Port từ THA.",
-        GeneratorInput.Single, ["cau thang", "mat canh", "mat cat", "stair", "tha", "thamdmc"], "THA");
+        GeneratorInput.None, ["cau thang", "mat canh", "mat cat", "stair", "tha", "thamdmc"], "THA");
 
     protected override void Check(CauThangMatDungParams p)
     {
