@@ -203,8 +203,8 @@ public static class NetDxfWriter
 	private static TextAlignment Align(IrTextAlign a) => a switch
 	{
 		IrTextAlign.MiddleCenter => TextAlignment.MiddleCenter,
-		IrTextAlign.BaseRight => TextAlignment.BaselineRight,
-		IrTextAlign.BaseCenter => TextAlignment.BaselineCenter,
+		IrTextAlign.Right => TextAlignment.BaselineRight,
+		IrTextAlign.Center => TextAlignment.BaselineCenter,
 		_ => TextAlignment.BaselineLeft, // Left là mặc định của DXF
 	};
 }

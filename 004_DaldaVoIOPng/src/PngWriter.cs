@@ -62,7 +62,7 @@ public static class PngWriter
                 case FlatText text when text.Height * scale * 1.4 >= 3:
                     using (var font = new SKFont(tf, (float)(text.Height * scale * 1.4)))
                     {
-                        var align = text.Anchor switch { FlatAnchor.Center => SKTextAlign.Center, FlatAnchor.TopRight => SKTextAlign.Right, _ => SKTextAlign.Left };
+                        var align = text.Anchor switch { FlatAnchor.Middle => SKTextAlign.Center, FlatAnchor.End => SKTextAlign.Right, _ => SKTextAlign.Left };
                         var o = Map(text.X, text.Y);
                         // Save/Restore keeps the translate and rotate from affecting later shapes.
                         canvas.Save();

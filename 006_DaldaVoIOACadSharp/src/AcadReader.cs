@@ -110,7 +110,7 @@ namespace DaldaVo.IO.ACadSharp
                             Height = def.Height,
                             Align = TextAlign(def),
                             Layer = def.Layer?.Name ?? "0",
-                            Invisible = def.Flags.HasFlag(AttributeFlags.Invisible),
+                            Invisible = def.Flags.HasFlag(AttributeFlags.Hidden),
                         });
                         continue;
                     }
@@ -323,7 +323,7 @@ namespace DaldaVo.IO.ACadSharp
             {
                 TextHorizontalAlignment.Right => IrTextAlign.Right,
                 TextHorizontalAlignment.Center or TextHorizontalAlignment.Middle =>
-                    t.VerticalAlignment == TextVerticalAlignmentType.Middle ? IrTextAlign.Middle : IrTextAlign.Center,
+                    t.VerticalAlignment == TextVerticalAlignmentType.Middle ? IrTextAlign.MiddleCenter : IrTextAlign.Center,
                 _ => IrTextAlign.Left,
             };
 

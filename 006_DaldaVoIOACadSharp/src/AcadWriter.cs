@@ -289,7 +289,7 @@ public static class AcadWriter
             if (align == IrTextAlign.Left) return;
             text.HorizontalAlignment = align == IrTextAlign.Right
                 ? TextHorizontalAlignment.Right : TextHorizontalAlignment.Center;
-            if (align == IrTextAlign.Middle)
+            if (align == IrTextAlign.MiddleCenter)
                 text.VerticalAlignment = TextVerticalAlignmentType.Middle;
             text.AlignmentPoint = AcadWriter.P(position);
         }

@@ -7,6 +7,7 @@ using DaldaVo.IO.Png;
 using DaldaVo.IR;
 using DaldaVo.Import;
 using DaldaVo.Jobs;
+using LicenseException = DaldaVo.Jobs.LicenseException;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;

@@ -99,7 +99,7 @@ static class Program
     static int ListCatalog(GeneratorCatalog catalog, string? query)
     {
         foreach (var gen in catalog.Search(query))
-            Console.WriteLine($"{gen.Info.Id,-24} {gen.Info.Group,-12} {gen.Info.Title}");
+            Console.WriteLine($"{gen.Info.Id,-24} {gen.Info.Category,-12} {gen.Info.Name}");
         return 0;
     }
 

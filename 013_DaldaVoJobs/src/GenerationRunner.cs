@@ -50,7 +50,7 @@ public static class GenerationRunner
 
             // This is checked inside the loop, so earlier generators' output is already merged
             // when it throws.
-            if (generator.Info.Input == GeneratorInput.SurveyPoints &&
+            if (generator.Info.Input == GeneratorInput.Points &&
                 context.Points is null)
                 throw new GeneratorException(
                     $"Generator '{generator.Info.Id}' cần dữ liệu điểm đo.");

@@ -103,7 +103,7 @@ public sealed class LicenseGuard
             if (generator.Info.AppCode is not { Length: > 0 } appCode || IsHost(appCode)) continue;
             var state = App(appCode);
             // The first unlicensed app stops the whole run.
-            if (!state.Licensed) throw new LicenseException(LicensePolicy.AppRequiredMessage(generator.Info.Title, appCode, state.Message));
+            if (!state.Licensed) throw new LicenseException(LicensePolicy.AppRequiredMessage(generator.Info.Name, appCode, state.Message));
         }
     }
 
@@ -120,7 +120,7 @@ public sealed class LicenseGuard
             .GroupBy(g => g.Info.AppCode!, StringComparer.OrdinalIgnoreCase);
         foreach (var group in foreign)
         {
-            entries.Add(new { code = group.Key, host = false, standalone = false, state = App(group.Key, online), generators = group.Select(g => g.Info.Title).ToArray() });
+            entries.Add(new { code = group.Key, host = false, standalone = false, state = App(group.Key, online), generators = group.Select(g => g.Info.Name).ToArray() });
         }
 
         return entries;

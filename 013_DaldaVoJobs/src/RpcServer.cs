@@ -301,7 +301,7 @@ public sealed class RpcServer
                      .Where(g => g.Info.AppCode is { Length: > 0 } code && !LicensePolicy.Covers("DALDAVO", code))
                      .GroupBy(g => g.Info.AppCode, StringComparer.OrdinalIgnoreCase))
         {
-            list.Add(new { appCode = group.Key, host = false, active = true, state = DevState(group.Key), generators = group.Select(g => g.Info.Title).ToArray() });
+            list.Add(new { appCode = group.Key, host = false, active = true, state = DevState(group.Key), generators = group.Select(g => g.Info.Name).ToArray() });
         }
         return list;
     }
