@@ -110,9 +110,6 @@ public static class IrDrawable
 		IrText t => !string.IsNullOrEmpty(t.Value),
 		IrMText m => !string.IsNullOrEmpty(m.Value),
 		IrHatch h => h.Loops.Any(l => l.IsValid),
-		IrInsert i => !string.IsNullOrEmpty(i.Block),
-		IrCircle c => c.Radius > 0,
-		IrArc a => a.Radius > 0,
 		_ => true,
 	};
 }
