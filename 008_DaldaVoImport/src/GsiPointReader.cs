@@ -32,8 +32,7 @@ public static class GsiPointReader
                 continue;
             }
             var name = words.TryGetValue("11", out var id) ? Text(id.Data) : "";
-            PointTable.Add(set, names, new(name.Length > 0 ? name : (set.Points.Count + 1).ToString(CultureInfo.InvariantCulture),
-                north.Value, east.Value, Coordinate(words, "83"),
+            PointTable.Add(set, names, new(name, north.Value, east.Value, Coordinate(words, "83"),
                 words.TryGetValue("71", out var code) && Text(code.Data) is { Length: > 0 } c ? c : null), lineNo);
         }
         return PointTable.Finish(set);

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
 using DaldaVo.Core;
@@ -36,8 +35,7 @@ public static class LandXmlPointReader
                 continue;
             }
             var name = ((string?)el.Attribute("name"))?.Trim() ?? "";
-            PointTable.Add(set, names, new(name.Length > 0 ? name : (set.Points.Count + 1).ToString(CultureInfo.InvariantCulture),
-                v[0]!.Value, v[1]!.Value, v.Count > 2 ? v[2] : null,
+            PointTable.Add(set, names, new(name, v[0]!.Value, v[1]!.Value, v.Count > 2 ? v[2] : null,
                 ((string?)el.Attribute("code")) is { Length: > 0 } c ? c : null), line);
         }
         return PointTable.Finish(set);

@@ -80,16 +80,19 @@ public static class PointTable
                 else set.Issues.Add(new(IssueSeverity.Warning, "no-elevation",
                     $"Thiếu hoặc sai cao độ '{Cell(elev)}', điểm giữ lại không có cao độ.", line));
             }
-            var id = Cell(name);
-            Add(set, names, new(id.Length > 0 ? id : (set.Points.Count + 1).ToString(CultureInfo.InvariantCulture),
-                n, e, h, Cell(code) is { Length: > 0 } c ? c : null), line);
+            Add(set, names, new(Cell(name), n, e, h, Cell(code) is { Length: > 0 } c ? c : null), line);
         }
         return Finish(set);
     }
 
-    /// <summary>Adds a point, warning when its name repeats an earlier one.</summary>
+    /// <summary>
+    /// Adds a point, named by its number in the set when it has no name, and warns when its name
+    /// repeats an earlier one.
+    /// </summary>
     internal static void Add(SurveyPointSet set, HashSet<string> names, SurveyPoint point, int? line)
     {
+        if (point.Name.Length == 0)
+            point = point with { Name = (set.Points.Count + 1).ToString(CultureInfo.InvariantCulture) };
         if (!names.Add(point.Name))
             set.Issues.Add(new(IssueSeverity.Warning, "duplicate-name", $"Tên điểm '{point.Name}' bị trùng.", line));
         set.Points.Add(point);
