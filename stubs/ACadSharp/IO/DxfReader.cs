@@ -51,10 +51,11 @@ public static class DxfReader
 	/// <summary>One record: "0 TYPE" and the tags up to the next code 0.</summary>
 	sealed record Rec(string Type, List<Tag> Tags)
 	{
-		public bool Has(int code) => Tags.Any(t => t.Code == code);
-		public string? S(int code) => Tags.FirstOrDefault(t => t.Code == code) is { Code: var c } t && c == code ? t.Value : null;
-		public double D(int code, double def = 0) => Has(code) ? Tags.First(t => t.Code == code).D : def;
-		public int I(int code, int def = 0) => Has(code) ? Tags.First(t => t.Code == code).I : def;
+		int At(int code) => Tags.FindIndex(t => t.Code == code);
+		public bool Has(int code) => At(code) >= 0;
+		public string? S(int code) => At(code) is var k and >= 0 ? Tags[k].Value : null;
+		public double D(int code, double def = 0) => At(code) is var k and >= 0 ? Tags[k].D : def;
+		public int I(int code, int def = 0) => At(code) is var k and >= 0 ? Tags[k].I : def;
 		public XYZ Pt(int code) => new(D(code), D(code + 10), D(code + 20));
 	}
 
@@ -73,16 +74,16 @@ public static class DxfReader
 	{
 		readonly CadDocument _doc = new(ACadVersion.AC1015);
 		readonly HashSet<string> _unknown = [];
-		int _i;
+		readonly Cursor _c = new(tags);
 
 		public CadDocument Run()
 		{
-			while (_i < tags.Count)
+			while (!_c.End)
 			{
-				var t = tags[_i++];
+				var t = _c.Next();
 				if (t is { Code: 0, Value: "EOF" }) break;
-				if (t is not { Code: 0, Value: "SECTION" } || _i >= tags.Count) continue;
-				var name = tags[_i++].Value.Trim();
+				if (t is not { Code: 0, Value: "SECTION" } || _c.End) continue;
+				var name = _c.Next().Value.Trim();
 				var recs = Section();
 				switch (name)
 				{
@@ -101,9 +102,9 @@ public static class DxfReader
 			var recs = new List<Rec>();
 			// Tags before the first code 0 (the HEADER's variables) form a record of their own.
 			var current = new Rec("", []);
-			while (_i < tags.Count)
+			while (!_c.End)
 			{
-				var t = tags[_i++];
+				var t = _c.Next();
 				if (t.Code != 0) { current.Tags.Add(t); continue; }
 				recs.Add(current);
 				if (t.Value == "ENDSEC") break;
