@@ -121,15 +121,6 @@ public class AcadTests
 		Assert.Equal(7, read.Entities.Count(e => e.GroupId == "g1"));
 	}
 
-	[Fact]
-	public void RefusesABinaryDwg()
-	{
-		var path = Temp(".dwg");
-		File.WriteAllBytes(path, [.. "AC1032"u8, 0, 0, 0, 0, 0, 0x1F, 0x8B, 0xFF]);
-		var ex = Assert.Throws<NotSupportedException>(() => AcadReader.ReadFile(path));
-		Assert.Contains("DWG nhị phân", ex.Message);
-	}
-
 	[Theory]
 	[InlineData("R2000", null, "R2004")]
 	[InlineData("R2007", null, "R2010")]

@@ -22,7 +22,7 @@ public static class DwgReader
 		{
 			var head = new byte[4];
 			if (f.Read(head, 0, 4) == 4 && head.AsSpan().SequenceEqual("AC10"u8))
-				throw new NotSupportedException(
+				throw new InvalidDataException(
 					$"'{Path.GetFileName(path)}' là DWG nhị phân thật: bản thay thế ACadSharp ở đây không đọc được DWG nhị phân, " +
 					"chỉ đọc .dwg do chính nó ghi (chứa văn bản DXF). Hãy lưu bản vẽ ra DXF rồi đọc file DXF.");
 		}

@@ -18,7 +18,7 @@ public static class DxfReader
 	{
 		var bytes = File.ReadAllBytes(path);
 		if (bytes.AsSpan().StartsWith("AutoCAD Binary DXF"u8))
-			throw new NotSupportedException($"'{Path.GetFileName(path)}' là DXF nhị phân, chưa đọc được: hãy lưu lại dạng DXF ASCII.");
+			throw new InvalidDataException($"'{Path.GetFileName(path)}' là DXF nhị phân, chưa đọc được: hãy lưu lại dạng DXF ASCII.");
 		string text;
 		try { text = new UTF8Encoding(false, true).GetString(bytes); }
 		catch (DecoderFallbackException) { text = Encoding.Latin1.GetString(bytes); }
