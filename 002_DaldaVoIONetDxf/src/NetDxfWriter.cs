@@ -127,11 +127,10 @@ public static class NetDxfWriter
 			};
 
 			obj.Layer = GetLayer(e.Layer);
-			// A null colour leaves the entity's default colour. 256 passes through as a plain ACI
-			// value.
+			// A null colour leaves the entity's default colour.
 			if (e.Color is { } aci)
 				// ACI 0 = byblock, 256 = bylayer.
-				obj.Color = aci == 0 ? AciColor.ByBlock : new AciColor(aci);
+				obj.Color = aci == 0 ? AciColor.ByBlock : aci == 256 ? AciColor.ByLayer : new AciColor(aci);
 			return obj;
 		}
 

@@ -301,7 +301,7 @@ namespace DaldaVo.IO.ACadSharp
                 // JSON adds a warning.
                 if (json.Length == 0) return null;
                 // Clone returns an element that no longer depends on the parsed document.
-                try { var doc = System.Text.Json.JsonDocument.Parse(json); return doc.RootElement.Clone(); }
+                try { using var doc = System.Text.Json.JsonDocument.Parse(json); return doc.RootElement.Clone(); }
                 catch (System.Text.Json.JsonException)
                 {
                     _warnings.Add($"Tham số group '{groupId}' bị hỏng, bỏ qua.");

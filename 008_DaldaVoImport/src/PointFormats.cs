@@ -113,7 +113,7 @@ public static class PointFormats
 
         // No header was recognised, so row 0 is sampled as data and HasHeader is false.
         var sample2 = rows.Take(30).Select(r => r.Cells).ToList();
-        var width = sample2.Max(c => c.Length);
+        var width = sample2.Select(c => c.Length).DefaultIfEmpty().Max();
         var numeric = Enumerable.Range(0, width)
             .Select(i => sample2.Count(c => i < c.Length && PointTable.TryParseNumber(c[i].Trim(), out _)) * 2 > sample2.Count)
             .ToArray();

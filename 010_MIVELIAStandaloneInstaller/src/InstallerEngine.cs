@@ -36,11 +36,13 @@ namespace MIVELIA.StandaloneInstaller
                 {
                     // Accessing MainModule can throw for processes that have exited or are
                     // inaccessible. Such processes are skipped and not counted. The caller owns
-                    // the returned Process objects.
+                    // the returned Process objects; the others are disposed here.
                     if (string.Equals(Path.GetFullPath(p.MainModule.FileName), exeAbs, StringComparison.OrdinalIgnoreCase))
                         running.Add(p);
+                    else
+                        p.Dispose();
                 }
-                catch { /* quyền từ tiến trình khác / đã thoát */ }
+                catch { p.Dispose(); /* quyền từ tiến trình khác / đã thoát */ }
             }
             return running;
         }
@@ -177,12 +179,15 @@ namespace MIVELIA.StandaloneInstaller
                     Directory.CreateDirectory(dir);
                     string linkPath = Path.Combine(dir, name + ".lnk");
                     IShellLinkW shellLink = (IShellLinkW)new ShellLinkCoClass();
-                    shellLink.SetPath(exe);
-                    shellLink.SetWorkingDirectory(targetDir);
-                    shellLink.SetIconLocation(exe, 0);
-                    shellLink.SetDescription(Config.Description);
-                    ((System.Runtime.InteropServices.ComTypes.IPersistFile)shellLink).Save(linkPath, true);
-                    Marshal.FinalReleaseComObject(shellLink);
+                    try
+                    {
+                        shellLink.SetPath(exe);
+                        shellLink.SetWorkingDirectory(targetDir);
+                        shellLink.SetIconLocation(exe, 0);
+                        shellLink.SetDescription(Config.Description);
+                        ((System.Runtime.InteropServices.ComTypes.IPersistFile)shellLink).Save(linkPath, true);
+                    }
+                    finally { Marshal.FinalReleaseComObject(shellLink); }
                     created.Add(linkPath);
                 }
                 catch { /* bỏ qua lỗi tạo lối tắt */ }

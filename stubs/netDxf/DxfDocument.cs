@@ -12,12 +12,17 @@ namespace netDxf;
 
 public readonly record struct Vector3(double X, double Y, double Z);
 
-/// <summary>AutoCAD colour index; 0 = ByBlock, 256 = ByLayer.</summary>
-public sealed class AciColor(short index)
+/// <summary>AutoCAD colour index 1..255; ByBlock (0) and ByLayer (256) only as the two statics.</summary>
+public sealed class AciColor
 {
-	public static AciColor ByBlock { get; } = new(0);
-	internal static AciColor ByLayer { get; } = new(256);
-	internal short Index { get; } = index;
+	public static AciColor ByBlock { get; } = new() { Index = 0 };
+	public static AciColor ByLayer { get; } = new() { Index = 256 };
+	internal short Index { get; private init; }
+
+	AciColor() { }
+
+	public AciColor(short index) => Index = index is >= 1 and <= 255 ? index
+		: throw new ArgumentOutOfRangeException(nameof(index), index, "ACI color index must be 1..255.");
 }
 
 /// <summary>Layers, text styles and blocks are those its entities use.</summary>

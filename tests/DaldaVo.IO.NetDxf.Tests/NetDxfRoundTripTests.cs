@@ -22,10 +22,12 @@ public class NetDxfRoundTripTests
 	public void Netdxf_export_reads_back_with_AcadReader_to_the_same_drawing()
 	{
 		var ir = Sample.Drawing();
+		ir.Entities.Add(new IrLine { Layer = "WALL", Start = new(0, 30), End = new(10, 30), Color = 256 });
 		var path = Path.Combine(Path.GetTempPath(), $"netdxf-{Guid.NewGuid():N}.dxf");
 		try
 		{
 			NetDxfWriter.WriteDxf(ir, path);
+			ir.Entities[^1].Color = null; // 256 = ByLayer, which reads back as no colour
 			Assert.Contains("AC1018", File.ReadAllText(path));
 			var back = AcadReader.ReadFile(path).Document;
 
