@@ -1,17 +1,4 @@
-using System.Text.Json;
-using DaldaVo.Core;
-
 namespace DaldaVo.Jobs;
-
-/// <summary>Định dạng đầu ra khi xuất IR.</summary>
-public enum OutputFormat
-{
-    Dxf,
-    Dwg,
-    Svg,
-    Png,
-    Ir,
-}
 
 /// <summary>Bản quyền gắn với một mã ứng dụng.</summary>
 public interface ILicenseGate
