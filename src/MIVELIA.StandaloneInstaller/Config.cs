@@ -41,7 +41,7 @@ namespace MIVELIA.StandaloneInstaller
         public static string DefaultTarget
         {
             // Per-user default, used when Install receives a null or empty target.
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "MIVELIA", "daldaVo"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "MIVELIA", InstallFolder); }
         }
     }
 }

@@ -126,7 +126,7 @@ namespace MIVELIA.StandaloneInstaller
             {
                 string current = UiLanguage.ReadCurrent(targetDir); // null = chưa có / không đọc được
                 // Chỉ ghi khi cần đổi; chưa có thì đặt mặc định "vi"
-                string code = !string.IsNullOrEmpty(language) ? language : (current == null ? "vi" : null);
+                string code = !string.IsNullOrEmpty(language) ? language : (current == null ? Config.LangDefault : null);
                 // Comparison is case-insensitive, and equal codes cause no write.
                 if (!string.IsNullOrEmpty(code) && !string.Equals(code, current, StringComparison.OrdinalIgnoreCase))
                 {

@@ -62,7 +62,7 @@ namespace MIVELIA.StandaloneInstaller
                     current, "Giữ nguyên (" + current + ")"));
             }
             int sel = 0;
-            string want = current != null ? current : "vi";
+            string want = current != null ? current : Config.LangDefault;
             cboLang.Items.Clear();
             for (int i = 0; i < langItems.Count; i++)
             {
@@ -170,7 +170,7 @@ namespace MIVELIA.StandaloneInstaller
             if (dpiScale < 1f) dpiScale = 1f;
 
             this.AutoScaleMode = AutoScaleMode.None;
-            this.Text = string.Format("MIVELIA Setup - {0} v{1}", "daldaVo", "0.6.2");
+            this.Text = string.Format("MIVELIA Setup - {0} v{1}", Config.AppName, Config.AppVersion);
             int langShift = UiLanguage.Enabled ? 36 : 0;
             this.ClientSize = new Size(S(545), S(350 + langShift));
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -208,7 +208,7 @@ namespace MIVELIA.StandaloneInstaller
 
             Label lblTitle = new Label
             {
-                Text = "daldaVo",
+                Text = Config.AppName,
                 Font = new Font("Segoe UI", 13.5F, FontStyle.Bold, GraphicsUnit.Point),
                 ForeColor = Color.White,
                 Location = new Point(S(72), S(12)),
@@ -217,7 +217,7 @@ namespace MIVELIA.StandaloneInstaller
 
             Label lblSubtitle = new Label
             {
-                Text = string.Format("Ứng dụng chạy độc lập • Phiên bản v{0}{1}", "0.6.2", " • Miễn phí 100%"),
+                Text = string.Format("Ứng dụng chạy độc lập • Phiên bản v{0}{1}", Config.AppVersion, " • Miễn phí 100%"),
                 Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point),
                 ForeColor = Color.FromArgb(148, 163, 184),
                 Location = new Point(S(74), S(43)),
@@ -292,7 +292,7 @@ namespace MIVELIA.StandaloneInstaller
 
             lblRunning = new Label
             {
-                Text = string.Format("⚠ {0} đang mở. Hãy đóng ứng dụng trước khi cài để cập nhật trọn vẹn.", "daldaVo"),
+                Text = string.Format("⚠ {0} đang mở. Hãy đóng ứng dụng trước khi cài để cập nhật trọn vẹn.", Config.AppName),
                 Font = new Font("Segoe UI", 8.5F, FontStyle.Regular, GraphicsUnit.Point),
                 ForeColor = Color.FromArgb(180, 83, 9),
                 Location = new Point(S(20), S(154 + langShift)),
@@ -331,7 +331,7 @@ namespace MIVELIA.StandaloneInstaller
 
             chkRun = new CheckBox
             {
-                Text = string.Format("Mở {0} sau khi cài xong", "daldaVo"),
+                Text = string.Format("Mở {0} sau khi cài xong", Config.AppName),
                 Checked = true,
                 Location = new Point(S(20), S(262 + langShift)),
                 AutoSize = true,
@@ -463,7 +463,7 @@ namespace MIVELIA.StandaloneInstaller
             if (InstallerEngine.RunningCopies(targetDir).Count > 0)
             {
                 DialogResult dr = MessageBox.Show(this,
-                    string.Format("{0} đang mở từ thư mục cài.\n\nĐóng {0} (lưu tài liệu trước) rồi bấm 'Retry', hoặc 'Cancel' để dừng.", "daldaVo"),
+                    string.Format("{0} đang mở từ thư mục cài.\n\nĐóng {0} (lưu tài liệu trước) rồi bấm 'Retry', hoặc 'Cancel' để dừng.", Config.AppName),
                     "Ứng dụng đang chạy",
                     MessageBoxButtons.RetryCancel,
                     MessageBoxIcon.Warning);
@@ -509,7 +509,7 @@ namespace MIVELIA.StandaloneInstaller
                         isCompleted = true;
                         progressBar.Value = 100;
                         lblStatus.Text = string.Format("✓ Đã cài {0} v{1}. Mở từ lối tắt \"{2}\" trên Desktop hoặc Start Menu ▸ MIVELIA.",
-                            "daldaVo", "0.6.2", "daldaVo");
+                            Config.AppName, Config.AppVersion, Config.ShortcutName);
                         lblStatus.ForeColor = Color.FromArgb(22, 101, 52);
                         // A language warning replaces the success text and shows in amber.
                         if (InstallerEngine.LanguageWarning != null)
@@ -532,7 +532,7 @@ namespace MIVELIA.StandaloneInstaller
                             // succeeded.
                             try
                             {
-                                ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(targetDir, "daldavo.exe"))
+                                ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(targetDir, Config.Exe))
                                 {
                                     WorkingDirectory = targetDir,
                                     UseShellExecute = true
