@@ -247,7 +247,7 @@ namespace DaldaVo.IO.ACadSharp
 
             // Đọc thẳng XData DALDAVO của entity — chuỗi đầu tiên là ID group.
             private static string? GroupIdOf(Entity e) =>
-                e.ExtendedData.TryGet("DALDAVO", out var xd)
+                e.ExtendedData.TryGet(AcadWriter.AppName, out var xd)
                     ? xd.Records.OfType<ExtendedDataString>().Select(r => r.Value).FirstOrDefault()
                     : null;
 
@@ -255,11 +255,11 @@ namespace DaldaVo.IO.ACadSharp
             // XRecord, GeneratorId/Params/Source ở các entry code 1/300/302.
             private void ReadGroups()
             {
-                if (!_cad.RootDictionary.TryGetEntry<global::ACadSharp.Objects.CadDictionary>("DALDAVO_GROUPS", out var dict) || dict is null)
+                if (!_cad.RootDictionary.TryGetEntry<global::ACadSharp.Objects.CadDictionary>(AcadWriter.GroupsDictionary, out var dict) || dict is null)
                     return;
                 foreach (var xr in dict.OfType<global::ACadSharp.Objects.XRecord>())
                 {
-                    var gen = xr.Entries.FirstOrDefault(en => en.Code == 1)?.Value as string;
+                    var gen = xr.Entries.FirstOrDefault(en => en.Code == AcadWriter.CodeGeneratorId)?.Value as string;
                     // Entries with this code are joined in order. Non-string values become null
                     // and count as empty text.
                     string Joined(int code) => string.Concat(xr.Entries.Where(en => en.Code == code).Select(en => en.Value as string));
@@ -269,8 +269,8 @@ namespace DaldaVo.IO.ACadSharp
                         {
                             Id = xr.Name,
                             GeneratorId = gen,
-                            Params = ParseParams(xr.Name, Joined(300)),
-                            Source = ParseParams(xr.Name, Joined(302)),
+                            Params = ParseParams(xr.Name, Joined(AcadWriter.CodeParamsChunk)),
+                            Source = ParseParams(xr.Name, Joined(AcadWriter.CodeSourceChunk)),
                         });
                 }
             }
@@ -283,16 +283,16 @@ namespace DaldaVo.IO.ACadSharp
                 // Only the first entity seen for a group supplies its XData. Later entities with
                 // the same ID are not read.
                 if (groupId == null || _xdataGroups.ContainsKey(groupId)) return;
-                if (!e.ExtendedData.TryGet("DALDAVO", out var xd)) return;
+                if (!e.ExtendedData.TryGet(AcadWriter.AppName, out var xd)) return;
                 var strings = xd.Records.OfType<ExtendedDataString>().Select(r => r.Value).ToList();
                 // A bare "G:" leaves an empty generator, which the check below rejects like a
                 // missing one.
-                var gen = strings.FirstOrDefault(s => s.StartsWith("G:", StringComparison.Ordinal))?["G:".Length..];
+                var gen = strings.FirstOrDefault(s => s.StartsWith(AcadWriter.XGenerator, StringComparison.Ordinal))?[AcadWriter.XGenerator.Length..];
                 // P:/S: pieces are concatenated in record order, so JSON split across several
                 // strings is rejoined. For example, "P:{\"a\"" followed by "P::1}" gives {"a":1}.
                 string Joined(string prefix) => string.Concat(strings.Where(s => s.StartsWith(prefix, StringComparison.Ordinal)).Select(s => s[prefix.Length..]));
                 if (!string.IsNullOrEmpty(gen))
-                    _xdataGroups[groupId] = (gen, Joined("P:"), Joined("S:"));
+                    _xdataGroups[groupId] = (gen, Joined(AcadWriter.XParams), Joined(AcadWriter.XSource));
             }
 
             private System.Text.Json.JsonElement? ParseParams(string groupId, string json)

@@ -303,7 +303,7 @@ public static class AcadWriter
                 Height = m.Height,
                 RectangleWidth = m.Width,
                 AlignmentPoint = new CSMath.XYZ(Math.Cos(AcadWriter.Rad(m.Rotation)), Math.Sin(AcadWriter.Rad(m.Rotation)), 0),
-                AttachmentPoint = (AttachmentPointType)(short)((int)m.Attachment + 1)
+                AttachmentPoint = (AttachmentPointType)((int)m.Attachment + 1)
             };
             if (GetStyle(m.Style) is { } s) mt.Style = s;
             return mt;

@@ -32,7 +32,7 @@ public static class NetDxfWriter
 
 	private sealed class Builder
 	{
-		private IrDocument d;
+		private readonly IrDocument _ir;
 		private readonly DxfDocument _doc = new(DxfVersion.AutoCad2004);
 		/// <summary>
 		/// Keys ignore case, so names differing only in case share one table entry. A later text
@@ -42,14 +42,14 @@ public static class NetDxfWriter
 		private readonly Dictionary<string, TextStyle> _styles = new(StringComparer.OrdinalIgnoreCase);
 		private readonly Dictionary<string, Block> _blocks = new(StringComparer.OrdinalIgnoreCase);
 
-		public Builder(IrDocument ir) => d = ir;
+		public Builder(IrDocument ir) => _ir = ir;
 
 		public DxfDocument Build()
 		{
 			// Bảng layer/text-style trước — entity tham chiếu theo tên.
-			foreach (var l in d.Layers)
+			foreach (var l in _ir.Layers)
 				GetLayer(l.Name).Color = new AciColor(l.Color);
-			foreach (var ts in d.TextStyles)
+			foreach (var ts in _ir.TextStyles)
 				_styles[ts.Name] = new TextStyle(ts.Name,
 					// netDxf cần file font mới ghi chữ theo style — mặc định arial.ttf.
 					string.IsNullOrEmpty(ts.Font) ? "arial.ttf" : ts.Font)
@@ -58,7 +58,7 @@ public static class NetDxfWriter
 				};
 
 			// Block def (BLOCK/ENDBLK trong DXF) — trước entity vì Insert tham chiếu.
-			foreach (var b in d.Blocks)
+			foreach (var b in _ir.Blocks)
 			{
 				var ents = b.Entities.Where(IrDrawable.Has).Select(Convert).ToList();
 				var atts = b.Attributes.Select(a => new AttributeDefinition(
@@ -77,14 +77,14 @@ public static class NetDxfWriter
 				};
 			}
 
-			foreach (var e in d.Entities.Where(IrDrawable.Has))
+			foreach (var e in _ir.Entities.Where(IrDrawable.Has))
 				_doc.Entities.Add(Convert(e));
 			return _doc;
 		}
 
 		private Layer GetLayer(string name)
 		{
-			// Layers referenced by entities but absent from d.Layers are created here and keep
+			// Layers referenced by entities but absent from _ir.Layers are created here and keep
 			// netDxf's default colour.
 			if (!_layers.TryGetValue(name, out var l))
 				_layers[name] = l = new Layer(name);
@@ -137,7 +137,7 @@ public static class NetDxfWriter
 		private Insert ToInsert(IrInsert i)
 		{
 			// Blocks are added in IR order, so an insert nested inside a block definition needs
-			// its block earlier in d.Blocks, or this throws.
+			// its block earlier in _ir.Blocks, or this throws.
 			if (!_blocks.TryGetValue(i.Block, out var block))
 				throw new InvalidDataException($"Insert tham chiếu block '{i.Block}' không có trong IR.");
 			var ins = new Insert(block, V(i.Position))

@@ -99,9 +99,9 @@ public static class PointFormats
                 // keep their explicit axis.
                 if (Array.IndexOf(fields, "x") is var hx && hx >= 0 &&
                     Array.IndexOf(fields, "y") is var hy && hy >= 0 &&
-                    ByMagnitude(sample, hx, hy) is var (ix, iyF))
+                    ByMagnitude(sample, hx, hy) is var (xField, yField))
                 {
-                    (fields[hx], fields[hy]) = (ix, iyF);
+                    (fields[hx], fields[hy]) = (xField, yField);
                     fixedByMagnitude = "; N/E nhận theo độ lớn tọa độ VN-2000";
                 }
                 return new(

@@ -130,7 +130,7 @@ internal sealed class CadExport(CadDocument doc)
 				{
 					Value = m.Value, InsertPoint = P(m.Position), Height = m.Height, RectangleWidth = m.RectangleWidth,
 					AlignmentPoint = new CSMath.XYZ(Math.Cos(Rad(m.Rotation)), Math.Sin(Rad(m.Rotation)), 0),
-					AttachmentPoint = (Cad.AttachmentPointType)(short)m.AttachmentPoint,
+					AttachmentPoint = (Cad.AttachmentPointType)m.AttachmentPoint,
 				};
 				if (Style(m.Style) is { } ms) mt.Style = ms;
 				ent = mt;
