@@ -6,8 +6,8 @@ using DaldaVo.IR;
 namespace DaldaVo.IO.Svg;
 
 /// <summary>
-/// Serialises an ir_document as SVG for browser preview. Drawing geometry is flattened
-/// through the IR spatial layer, including text, hatch fills, and the ACI palette.
+/// Serialises an <see cref="IrDocument"/> as SVG for browser preview. Drawing geometry is flattened
+/// through <see cref="IrFlatten"/>, including text, hatch fills, and the ACI palette.
 /// </summary>
 public static class SvgWriter
 {

@@ -78,12 +78,12 @@ public static class IrFlatten
 			case IrMText mt:
 				EmitMText(mt, t, color, o);
 				break;
-			case IrHatch hh:
+			case IrHatch hatch:
 			{
-				var fill = hh.Loops.Where(lp => lp.IsValid)
-					.Select(lp => (IReadOnlyList<(double,double)>)Tessellate(lp.Vertices, true)
+				var fill = hatch.Loops.Where(lp => lp.IsValid)
+					.Select(lp => Tessellate(lp.Vertices, true)
 						.Select(p => Xy(t.Apply(p))).ToList()).ToList();
-				if (fill.Count > 0) o.Add(new FlatFill(color, fill, hh.Pattern.Equals("SOLID", StringComparison.OrdinalIgnoreCase)));
+				if (fill.Count > 0) o.Add(new FlatFill(color, fill, hatch.Pattern.Equals("SOLID", StringComparison.OrdinalIgnoreCase)));
 				break;
 			}
 			// The depth cap of 16 stops blocks that insert themselves. An insert whose block is
@@ -116,7 +116,7 @@ public static class IrFlatten
 		// Attachment is read row-major, 0..8. col gives left/center/right and row gives
 		// top/middle/bottom.
 		int col = (int)m.Attachment % 3, row = (int)m.Attachment / 3;
-		var x0 = col == 0 ? FlatAnchor.Start : col == 1 ? FlatAnchor.Middle : FlatAnchor.End;
+		var anchor = col == 0 ? FlatAnchor.Start : col == 1 ? FlatAnchor.Middle : FlatAnchor.End;
 		double totalH = lineH * (lines.Length - 1) + m.Height;
 		// For 3 lines at height 10: lineH = 16 and totalH = 42. topY is -10 for top, 11 for middle
 		// and 32 for bottom. With bottom, the last line lands on the insertion point (32 - 2·16 =
@@ -127,12 +127,12 @@ public static class IrFlatten
 		for (int i = 0; i < lines.Length; i++)
 		{
 			// dòng i xếp -lineH·i dọc trục text → IR
-			double dx = topY - i * lineH;
+			double dy = topY - i * lineH;
 			// The offset is rotated by the MText rotation in its own frame before t is applied. Z
 			// is dropped.
-			var p = new IrPoint3(m.Position.X - dx * s, m.Position.Y + dx * c, 0);
+			var p = new IrPoint3(m.Position.X - dy * s, m.Position.Y + dy * c, 0);
 			var q = t.Apply(p);
-			o.Add(new FlatText(color, q.X, q.Y, m.Height * Math.Abs(t.ScaleY), rot + t.Rotation, x0, lines[i]));
+			o.Add(new FlatText(color, q.X, q.Y, m.Height * Math.Abs(t.ScaleY), rot + t.Rotation, anchor, lines[i]));
 		}
 	}
 

@@ -44,8 +44,8 @@ public static class IrJson
 		var doc = JsonSerializer.Deserialize<IrDocument>(json, Options)
 			?? throw new InvalidDataException("IR rỗng.");
 		// Only the first dot-separated part is compared. "0.9.1" passes, while "1.0.0" throws.
-		if (doc.IrVersion.Split('.')[0] != "0.2.0".Split('.')[0])
-			throw new InvalidDataException($"irVersion {doc.IrVersion} không tương thích với 0.2.0.");
+		if (doc.IrVersion.Split('.')[0] != Version.Split('.')[0])
+			throw new InvalidDataException($"irVersion {doc.IrVersion} không tương thích với {Version}.");
 		return doc;
 	}
 

@@ -52,7 +52,7 @@ public class IrTests
     [Fact]
     public void OtherIrMajorIsRefused()
     {
-        var json = IrJson.Serialize(new IrDocument()).Replace("\"0.2.0\"", "\"1.0.0\"");
+        var json = IrJson.Serialize(new IrDocument()).Replace($"\"{IrJson.Version}\"", "\"1.0.0\"");
         Assert.Throws<InvalidDataException>(() => IrJson.Deserialize(json));
     }
 
