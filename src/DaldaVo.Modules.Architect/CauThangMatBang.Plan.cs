@@ -23,7 +23,7 @@ internal static class CauThangMatBang
 
         void Number(V2 at, short color)
         {
-            if (ghiSoBac) s.AddText(at, CauThangMatCanh.Am(so), color);
+            if (ghiSoBac) s.AddText(at, CauThangMatCanh.SoBac(so), color);
             so++;
         }
         // Treads in the flight's frame: local x across the flight, local y the way up.

@@ -56,7 +56,7 @@ internal static class CauThangMatCanh
         int cross = Math.Max(1, doanCheo);
         var steps = new List<Bac>();
         var doan1Steps = new List<Bac>();
-        Bac? vLast1 = null, last3 = null;
+        Bac? vLast1 = null, top1 = null;
         // --- Đoạn 1 ---
         for (int i = 0; i < doan1 + cross; i++)
         {
@@ -67,13 +67,13 @@ internal static class CauThangMatCanh
             // doan1[i] with doan3[i] starting from the landing.
             doan1Steps.Insert(0, b);
             if (b.Color == 4 && vLast1 == null) vLast1 = b;
-            last3 = b;
+            top1 = b;
             steps.Add(b);
-            s.AddText(new V2(run / 2, b.Y1 + 0.5 * rise), Am(1 + i), b.Color);
+            s.AddText(new V2(run / 2, b.Y1 + 0.5 * rise), SoBac(1 + i), b.Color);
         }
         // With cross == 1 no step gets color 4, so the landing falls back to the topmost step of
         // flight 1.
-        if (last3 != null && last3.Color == 1) vLast1 = last3;
+        if (top1 != null && top1.Color == 1) vLast1 = top1;
 
         // --- Đoạn 3 ---
         double x0 = run + Math.Max(p.KhoangQuayDauToiThieu, doan2 < 2 ? 0 : (doan2 - 1) * w);
@@ -87,10 +87,10 @@ internal static class CauThangMatCanh
             doan3Steps.Add(b);
             if (vLast3 == null) vLast3 = b;
             steps.Add(b);
-            s.AddText(new V2(x0 + run / 2, b.Y1 + 0.5 * rise), Am(i + 1), b.Color);
+            s.AddText(new V2(x0 + run / 2, b.Y1 + 0.5 * rise), SoBac(i + 1), b.Color);
             // The first step of flight 3 also gets the number of the step it rises from, written
             // below it.
-            if (n == 0) s.AddText(new V2(x0 + run / 2, b.Y1 - 0.5 * rise), Am(i), b.Color);
+            if (n == 0) s.AddText(new V2(x0 + run / 2, b.Y1 - 0.5 * rise), SoBac(i), b.Color);
         }
         // The landing slab needs a step on both sides.
         if (vLast1 != null && vLast3 != null)
@@ -101,15 +101,15 @@ internal static class CauThangMatCanh
         {
             var o = new V2(w * i + run, rise * i + (doan1 + cross) * rise);
             s.AddPolyline([o, o + new V2(0, rise), o + new V2(w, rise)], true,
-                "MIVELIA.THA.BACTHANG", 2);
-            s.AddText(o + new V2(w / 2, rise + 1.25 * h), Am(1 + i + doan1 + cross));
+                ThaLayers.BacThang, 2);
+            s.AddText(o + new V2(w / 2, rise + 1.25 * h), SoBac(1 + i + doan1 + cross));
         }
 
         // Outlines are drawn only after BanChieuNghi, because it widens Bac objects in place with
         // ExtendTo. Drawing them earlier would miss that widening.
         foreach (var b in steps)
             s.AddPolyline([new V2(b.X0, b.Y0), new V2(b.X1, b.Y0), new V2(b.X1, b.Y1), new V2(b.X0, b.Y1)], true,
-                "MIVELIA.THA.BACTHANG", b.Color);
+                ThaLayers.BacThang, b.Color);
         return s;
     }
 
@@ -118,13 +118,10 @@ internal static class CauThangMatCanh
     {
         double rise = p.ChieuCaoBac, thickness = p.ChieuDayBeTong;
         int doan2 = p.SoBuocDoan2, doanCheo = p.SoBuocDoanCheo;
-        double xa = last1.X0, xb = last1.X1, y0 = last1.Y0, ya = last1.Y1, y1 = last3.Y0, yb = last3.Y1;
+        double left = last1.X0, right = last1.X1, top = last1.Y0, ya = last1.Y1, bottom = last3.Y0, yb = last3.Y1;
         double xc = last3.X0, xd = last3.X1;
-        double top, bottom, left, right;
         List<V2> ring;
         short color;
-        left = xa; right = xb; top = y0;
-        bottom = y1;
 
         // A height gap of about one rise (within 20%) gets a plain band of slab thickness, lowered
         // one rise. No step is widened in this case.
@@ -141,7 +138,7 @@ internal static class CauThangMatCanh
                 new V2(right, y - thickness),
                 new V2(left, y - thickness),
             ];
-            s.AddPolyline(Polyline2.Translate(ring, new V2(0, -rise)), true, "MIVELIA.THA.BaoThang", 11);
+            s.AddPolyline(Polyline2.Translate(ring, new V2(0, -rise)), true, ThaLayers.BaoThang, 11);
             return;
         }
 
@@ -171,9 +168,9 @@ internal static class CauThangMatCanh
         else if (doan2 == 0 && Eq(Math.Abs(ya - yb), rise * doanCheo, 0.2 * rise))
         {
             ring = [
-                new V2(left, y0),
-                new V2(right + dx, y0),
-                new V2(right + dx, y0 + Math.Max(0, doanCheo - 1) * rise),
+                new V2(left, top),
+                new V2(right + dx, top),
+                new V2(right + dx, top + Math.Max(0, doanCheo - 1) * rise),
                 new V2(xc - dx, bottom),
                 new V2(xd, bottom),
             ];
@@ -199,7 +196,7 @@ internal static class CauThangMatCanh
             .FirstOrDefault();
         if (inset == null)
         {
-            s.AddPolyline(ring, false, "MIVELIA.THA.BaoThang", color);
+            s.AddPolyline(ring, false, ThaLayers.BaoThang, color);
             return;
         }
         var ring2 = new List<V2>(ring);
@@ -208,10 +205,10 @@ internal static class CauThangMatCanh
         ring2.AddRange(inset[^1] - ring[^1] is var t && t.Length <= (inset[0] - ring[^1]).Length ? inset.AsEnumerable().Reverse() : inset);
         // Consecutive points closer than 1e-9 are dropped.
         ring2 = ring2.Where((q, i) => i == 0 || (q - ring2[i - 1]).Length > 1e-9).ToList();
-        s.AddPolyline(ring2, true, "MIVELIA.THA.BaoThang", color);
+        s.AddPolyline(ring2, true, ThaLayers.BaoThang, color);
     }
 
-    internal static string Am(int v) => v.ToString(CultureInfo.InvariantCulture);
+    internal static string SoBac(int v) => v.ToString(CultureInfo.InvariantCulture);
 
     private sealed class Bac
     {

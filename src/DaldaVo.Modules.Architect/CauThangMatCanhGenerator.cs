@@ -18,18 +18,18 @@ internal static class MatDungMatCanhLayout
         var side = new V2(fr.MaxX - fb.MinX + 6.25 * p.ChieuCaoBac, fr.MinY - fb.MinY);
         // Only when both coordinates are given, the front view's lower-left corner is moved to
         // that point.
-        var front2 = p.MatDungX is double x && p.MatDungY is double y ? new V2(x - fr.MinX, y - fr.MinY) : default;
+        var frontOffset = p.MatDungX is double x && p.MatDungY is double y ? new V2(x - fr.MinX, y - fr.MinY) : default;
         if (p.MatDungX == null || p.MatDungY == null)
         {
             // The front and side views are placed as one group, one step width left of the plan
             // and 7.5 rises above it.
             double minx = Math.Min(fr.MinX, sr.MinX + side.X), miny = Math.Min(fr.MinY, sr.MinY + side.Y);
             var plan = CauThangMatBang.Build(p, groupId, true).Extents(true);
-            front2 = new V2(plan.MinX - p.ChieuRongBac - minx, plan.MaxY + 7.5 * p.ChieuCaoBac - miny);
+            frontOffset = new V2(plan.MinX - p.ChieuRongBac - minx, plan.MaxY + 7.5 * p.ChieuCaoBac - miny);
         }
         // The side offset is always derived from the front offset, so the two views never drift
         // apart.
-        return (front2, front2 + side);
+        return (frontOffset, frontOffset + side);
     }
 }
 

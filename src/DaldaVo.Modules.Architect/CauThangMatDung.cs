@@ -19,7 +19,7 @@ internal static class CauThangMatDung
         for (int i = 0; i < doan1; i++)
         {
             var o = new V2(w * i, rise * i);
-            s.AddPolyline([o, o + new V2(0, rise), o + new V2(w, rise)], true, "MIVELIA.THA.BACTHANG");
+            s.AddPolyline([o, o + new V2(0, rise), o + new V2(w, rise)], true, ThaLayers.BacThang);
             s.AddText(o + new V2(w / 2, rise + 1.25 * h), (1 + i).ToString(CultureInfo.InvariantCulture));
         }
         var line1 = new List<V2> { new(0, 0), new(doan1 * w, doan1 * rise), new(doan1 * w, doan1 * rise + rise), new(doan1 * w + run, doan1 * rise + rise) };
@@ -36,7 +36,7 @@ internal static class CauThangMatDung
             // Its numbers continue from doan1 + up1.
             var o = new V2(w * doan1 - w * i, rise * i + (up1 + doan1 - 1) * rise);
             line3 = [o, o + new V2(0, rise), o + new V2(-w, rise)];
-            s.AddPolyline(line3, true, "MIVELIA.THA.BACTHANG");
+            s.AddPolyline(line3, true, ThaLayers.BacThang);
             edge = s.AddText(o + new V2(-w / 2, rise + 1.25 * h), (1 + i + doan1 + up1 - 1).ToString(CultureInfo.InvariantCulture));
         }
         // Only when flight 3 has steps: one more number up and to the left, and a beam from 1.5
@@ -48,7 +48,7 @@ internal static class CauThangMatDung
             double dx0 = line3.Min(q => q.X) + d.X, dx1 = line3.Max(q => q.X) + d.X;
             double y0 = line3.Min(q => q.Y) + d.Y - 1.5 * rise;
             s.AddPolyline([new V2(dx0, y0), new V2(dx1, y0), new V2(dx1, p.ChieuCaoThang), new V2(dx0, p.ChieuCaoThang)], true,
-                "MIVELIA.THA.Dam", 11);
+                ThaLayers.Dam, 11);
         }
 
         var crossTops = new List<(IrPolyline Poly, IrText Text)>();
@@ -57,7 +57,7 @@ internal static class CauThangMatDung
         {
             double y = (doan1 + i) * rise + rise;
             var poly = s.AddPolyline([new V2(doan1 * w, y), new V2(doan1 * w + run, y), new V2(doan1 * w + run, y + rise), new V2(doan1 * w, y + rise)],
-                true, "MIVELIA.THA.BACTHANG", 2);
+                true, ThaLayers.BacThang, 2);
             var text = s.AddText(new V2(doan1 * w + run / 2, y + rise / 2), (1 + i + doan1).ToString(CultureInfo.InvariantCulture), 2);
             crossTops.Add((poly, text));
         }
@@ -101,7 +101,7 @@ internal static class CauThangMatDung
         var offsets = new[] { Polyline2.Offset(line, t), Polyline2.Offset(line, -t) }.OfType<List<V2>>()
             .Where(o => shorter ? Polyline2.Length(o) < len : Polyline2.Length(o) > len)
             .OrderBy(o => shorter ? Polyline2.Length(o) : -Polyline2.Length(o)).ToList();
-        if (offsets.Count == 0) return s.AddPolyline(line, false, "MIVELIA.THA.BaoThang");
+        if (offsets.Count == 0) return s.AddPolyline(line, false, ThaLayers.BaoThang);
         var inset = offsets[0];
         var cuts = new List<V2>();
         for (int i = 1; i < inset.Count; i++)
@@ -113,8 +113,8 @@ internal static class CauThangMatDung
             }
         if (cuts.Count != 1)
         {
-            var fallback = s.AddPolyline(line, false, "MIVELIA.THA.BaoThang");
-            if (!shorter) s.AddPolyline(inset, false, "MIVELIA.THA.BaoThang");
+            var fallback = s.AddPolyline(line, false, ThaLayers.BaoThang);
+            if (!shorter) s.AddPolyline(inset, false, ThaLayers.BaoThang);
             return fallback;
         }
         // Orients the inset so that its start is the low end (lowFirst) or the high end, then
@@ -124,6 +124,6 @@ internal static class CauThangMatDung
         var ring = new List<V2>(line);
         ring.AddRange(inset[^1] - line[^1] is var t2 && t2.Length <= (inset[0] - line[^1]).Length ? inset.AsEnumerable().Reverse() : inset);
         ring = ring.Where((q, i) => i == 0 || (q - ring[i - 1]).Length > 1e-9).ToList();
-        return s.AddPolyline(ring, true, "MIVELIA.THA.BaoThang");
+        return s.AddPolyline(ring, true, ThaLayers.BaoThang);
     }
 }

@@ -22,14 +22,10 @@ public sealed class CauThangMatDungGenerator : Generator<CauThangMatDungParams>
 		ThaSketch thaSketch = CauThangMatDung.Build(p, groupId);
 		// Only the first layout offset applies here; the sketch is shifted before its entities are
 		// added to the document.
-		thaSketch.Translate(MatDungMatCanhLayout.Offsets(p, groupId).Item1);
+		thaSketch.Translate(MatDungMatCanhLayout.Offsets(p, groupId).MatDung);
 		//mặt đứng đặt phía trên mặt bằng có cùng tham số
 		doc.Entities.AddRange(thaSketch.Entities);
 	}
 
 	public override GeneratorInfo Info { get; } = new GeneratorInfo(Id, "Mặt đứng cầu thang", "Kiến trúc", "Vẽ mặt đứng cầu thang 3 đoạn: profile bậc, số bậc, bản thang bê tông và dầm chiếu tới. Mặc định đặt phía trên mặt bằng có cùng tham số, mặt cạnh bên phải như THAMDMC. Port từ THA (lệnh THAMDMC).", GeneratorInput.None, ["cau thang", "mat dung", "mat cat", "stair", "tha", "thamdmc"], "THA");
-
-	public CauThangMatDungGenerator()
-	{
-	}
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using DaldaVo.IR;
 
 namespace DaldaVo.Modules.Architect;
@@ -56,8 +55,8 @@ internal readonly record struct V2(double X, double Y)
 	public static V2 FromDegrees(double deg)
 	{
 		// SinCos returns the sine first, so X gets the cosine: 90° gives about (0, 1).
-		var (value, num) = Math.SinCos(deg * Math.PI / 180.0);
-		return new V2(num, value);
+		var (sin, cos) = Math.SinCos(deg * Math.PI / 180.0);
+		return new V2(cos, sin);
 	}
 
 	public IrPoint3 ToIr()
@@ -88,8 +87,7 @@ internal readonly record struct Frame(V2 Origin, V2 AxisX, V2 AxisY)
 	public Frame Shift(V2 d)
 	{
 		//dịch gốc hệ toạ độ theo vector d, giữ nguyên hướng hai trục
-		Frame result = this with { Origin = Origin + d };
-		return result;
+		return this with { Origin = Origin + d };
 	}
 }
 
@@ -102,30 +100,23 @@ internal static class Polyline2
 	/// <summary>Hình chữ nhật <paramref name="w"/>×<paramref name="h"/> trong hệ toạ độ <paramref name="f"/> (CCW từ gốc).</summary>
 	public static List<V2> Rect(Frame f, double w, double h)
 	{
-		List<V2> result = new List<V2>(4);
-		CollectionsMarshal.SetCount(result, 4);
-		Span<V2> span = CollectionsMarshal.AsSpan(result);
-		span[0] = f.Map(0.0, 0.0);
-		span[1] = f.Map(w, 0.0);
-		span[2] = f.Map(w, h);
-		span[3] = f.Map(0.0, h);
-		return result;
+		return [f.Map(0.0, 0.0), f.Map(w, 0.0), f.Map(w, h), f.Map(0.0, h)];
 	}
 
 	public static double Length(IReadOnlyList<V2> pts, bool closed = false)
 	{
-		double num = 0.0;
+		double total = 0.0;
 		for (int i = 1; i < pts.Count; i++)
 		{
-			num += (pts[i] - pts[i - 1]).Length;
+			total += (pts[i] - pts[i - 1]).Length;
 		}
 
 		if (!closed || pts.Count <= 1)
 		{
-			return num;
+			return total;
 		}
 
-		return num + (pts[0] - pts[pts.Count - 1]).Length;
+		return total + (pts[0] - pts[pts.Count - 1]).Length;
 	}
 
 	/// <summary>
@@ -134,93 +125,93 @@ internal static class Polyline2
 	/// </summary>
 	public static List<V2>? Offset(IReadOnlyList<V2> input, double d)
 	{
-		List<V2> list = new List<V2>();
+		List<V2> points = new List<V2>();
 		foreach (V2 item in input)
 		{
-			if (list.Count == 0 || (item - list[list.Count - 1]).Length > 1E-09)
+			if (points.Count == 0 || (item - points[points.Count - 1]).Length > 1E-09)
 			{
-				list.Add(item);
+				points.Add(item);
 			}
 		}
 
-		if (list.Count < 2)
+		if (points.Count < 2)
 		{
 			return null;
 		}
 
-		List<(V2 Point, V2 Direction)> list2 = new List<(V2, V2)>();
-		for (int i = 1; i < list.Count; i++)
+		List<(V2 Point, V2 Direction)> segments = new();
+		for (int i = 1; i < points.Count; i++)
 		{
-			V2 item2 = (list[i] - list[i - 1]).Unit;
+			V2 dir = (points[i] - points[i - 1]).Unit;
 			// Example: segment (0,0)→(10,0) with d = 2 starts its offset line at (0,2).
-			list2.Add((list[i - 1] + item2.Left * d, item2));
+			segments.Add((points[i - 1] + dir.Left * d, dir));
 		}
 
-		List<V2> list3 = new List<V2> { list2[0].Point };
-		for (int j = 1; j < list2.Count; j++)
+		List<V2> result = new List<V2> { segments[0].Point };
+		for (int j = 1; j < segments.Count; j++)
 		{
-			var (a, v) = list2[j - 1];
-			var (b, v2) = list2[j];
-			double num = v.Cross(v2);
+			var (a, da) = segments[j - 1];
+			var (b, db) = segments[j];
+			double cross = da.Cross(db);
 			// Each corner is where the two neighbouring offset lines meet; parallel neighbours
 			// take the next line's start instead.
-			list3.Add((Math.Abs(num) < 1E-12) ? b : (a + v * ((b - a).Cross(v2) / num)));
+			result.Add((Math.Abs(cross) < 1E-12) ? b : (a + da * ((b - a).Cross(db) / cross)));
 		}
 
-		list3.Add(list[list.Count - 1] + list2[list2.Count - 1].Direction.Left * d);
-		for (int k = 1; k < list3.Count; k++)
+		result.Add(points[points.Count - 1] + segments[segments.Count - 1].Direction.Left * d);
+		for (int k = 1; k < result.Count; k++)
 		{
 			// An offset segment running against its source direction means the offset folded over
 			// a corner, so the whole result is null.
-			if ((list3[k] - list3[k - 1]).Dot(list2[k - 1].Direction) < -1E-09)
+			if ((result[k] - result[k - 1]).Dot(segments[k - 1].Direction) < -1E-09)
 			{
 				return null;
 			}
 		}
 
-		return list3;
+		return result;
 	}
 
 	public static bool Intersect(V2 a0, V2 a1, V2 b0, V2 b1, out double t, double tol = 1E-09)
 	{
-		V2 v = a1 - a0;
-		V2 v2 = b1 - b0;
-		double num = v.Cross(v2);
+		V2 da = a1 - a0;
+		V2 db = b1 - b0;
+		double denom = da.Cross(db);
 		t = 0.0;
-		if (Math.Abs(num) < 1E-12)
+		if (Math.Abs(denom) < 1E-12)
 		{
 			return false;
 		}
 
 		// t is measured along a0→a1 and is set even when the segments miss; parallel or collinear
 		// input returns false with t = 0.
-		t = (b0 - a0).Cross(v2) / num;
-		double num2 = (b0 - a0).Cross(v) / num;
-		return t >= 0.0 - tol && t <= 1.0 + tol && num2 >= 0.0 - tol && num2 <= 1.0 + tol;
+		t = (b0 - a0).Cross(db) / denom;
+		double u = (b0 - a0).Cross(da) / denom;
+		return t >= 0.0 - tol && t <= 1.0 + tol && u >= 0.0 - tol && u <= 1.0 + tol;
 	}
 
 	/// <summary>Tham số <c>t∈[0,1]</c> của giao giữa đoạn <c>a0→a1</c> và đường tròn (chưa sort; điểm ở mép tính 1 lần).</summary>
 	public static IEnumerable<double> IntersectCircle(V2 a0, V2 a1, V2 c, double radius)
 	{
-		V2 v = a1 - a0;
-		V2 v2 = a0 - c;
-		double num = v.Dot(v);
-		double num2 = 2.0 * v2.Dot(v);
-		double num3 = v2.Dot(v2) - radius * radius;
-		double num4 = num2 * num2 - 4.0 * num * num3;
+		V2 d = a1 - a0;
+		V2 f = a0 - c;
+		double qa = d.Dot(d);
+		double qb = 2.0 * f.Dot(d);
+		double qc = f.Dot(f) - radius * radius;
+		double disc = qb * qb - 4.0 * qa * qc;
 		// A zero-length segment or a negative discriminant yields nothing.
-		if (num < 1E-18 || num4 < 0.0)
+		if (qa < 1E-18 || disc < 0.0)
 		{
 			yield break;
 		}
 
-		double num5 = Math.Sqrt(num4);
-		double[] array = new double[2] { (0.0 - num2 - num5) / (2.0 * num), (0.0 - num2 + num5) / (2.0 * num) };
-		foreach (double num6 in array)
+		double sqrtDisc = Math.Sqrt(disc);
+		double[] roots = new double[2] { (0.0 - qb - sqrtDisc) / (2.0 * qa), (0.0 - qb + sqrtDisc) / (2.0 * qa) };
+		foreach (double t in roots)
 		{
-			if (num6 >= 0.0 && num6 <= 1.0)
+			if (t >= 0.0 && t <= 1.0)
 			{
-				yield return num6;
+				yield return t;
 			}
 		}
 	}
