@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Globalization;
-using System.Runtime.InteropServices;
 using DaldaVo.Core;
 using DaldaVo.IR;
 
@@ -107,22 +106,12 @@ public sealed class KhungBanDoGenerator : Generator<KhungBanDoParams>
     /// </summary>
     private static IrPolyline Rect(IrExtents e, string layer, string groupId)
     {
-        // 4 đỉnh ghi trực tiếp vào span của List.
-        var verts = new IrPolyline();
-        const int n = 4;
-        var list = new List<IrVertex>(n);
-        // AsSpan covers Count, not Capacity; without SetCount the span would be empty and the
-        // writes below would throw.
-        CollectionsMarshal.SetCount(list, n);
-        var span = CollectionsMarshal.AsSpan(list);
-        span[0] = new IrVertex(e.MinX, e.MinY, 0);
-        span[1] = new IrVertex(e.MaxX, e.MinY, 0);
-        span[2] = new IrVertex(e.MaxX, e.MaxY, 0);
-        span[3] = new IrVertex(e.MinX, e.MaxY, 0);
-        verts.Vertices = list;
-        verts.Closed = true;
-        verts.Layer = layer;
-        verts.GroupId = groupId;
-        return verts;
+        return new IrPolyline
+        {
+            Vertices = [new IrVertex(e.MinX, e.MinY, 0), new IrVertex(e.MaxX, e.MinY, 0), new IrVertex(e.MaxX, e.MaxY, 0), new IrVertex(e.MinX, e.MaxY, 0)],
+            Closed = true,
+            Layer = layer,
+            GroupId = groupId,
+        };
     }
 }
