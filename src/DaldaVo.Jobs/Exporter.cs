@@ -7,7 +7,7 @@ using DaldaVo.IR;
 namespace DaldaVo.Jobs;
 
 /// <summary>Tùy chọn xuất: engine ('acadsharp' mặc định | 'netdxf') và phiên bản AutoCAD đích (DXF/DWG).</summary>
-public sealed record ExportOptions(string Engine = "acadsharp", string Version = "R2018");
+public sealed record ExportOptions(string Engine = "acadsharp", string Version = AcadWriter.DefaultVersion);
 
 /// <summary>Xuất IR ra .dxf, .dwg, .svg, .png hoặc .json — chọn theo phần mở rộng.</summary>
 public static class Exporter

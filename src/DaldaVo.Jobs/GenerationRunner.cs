@@ -92,7 +92,7 @@ public static class GenerationRunner
             {
                 ParamsResolution res = generator.Resolve(
                     JsonSerializer.SerializeToElement(paramsJson));
-                foreach (System.Collections.Generic.KeyValuePair<string, JsonNode?> kv in res.Params.AsObject())
+                foreach (var kv in res.Params.AsObject())
                 {
                     // The indexer also returns null for an explicit JSON null, so a later
                     // generator's non-null value can replace it.

@@ -9,7 +9,7 @@ public static class ResourceSetup
     public static IResourceProvider? FromDirectories(IEnumerable<string> dirs)
     {
         IResourceProvider[] providers = [.. dirs
-            .Select(d => (IResourceProvider)new DirectoryResourceProvider(d))];
+            .Select(d => new DirectoryResourceProvider(d))];
         // No directories yields null rather than an empty layered provider.
         return providers.Length == 0 ? null : new LayeredResourceProvider(providers);
     }

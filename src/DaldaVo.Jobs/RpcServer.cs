@@ -250,7 +250,7 @@ public sealed class RpcServer
         // the check sees an absolute path.
         var path = Path.GetFullPath(Req(p, "path"));
         _guard?.RequireOutput(path);
-        var options = new ExportOptions(Str(p, "engine") ?? "acadsharp", Str(p, "version") ?? "R2018");
+        var options = new ExportOptions(Str(p, "engine") ?? "acadsharp", Str(p, "version") ?? AcadWriter.DefaultVersion);
         Exporter.Export(_store.GetIr(Req(p, "irId")), path, null, options);
         // The size is read back from disk after the export has written the file.
         return new { path, bytes = new FileInfo(path).Length };

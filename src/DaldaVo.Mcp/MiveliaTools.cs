@@ -6,6 +6,7 @@ using DaldaVo.Core.Crs;
 using DaldaVo.IO.Png;
 using DaldaVo.IR;
 using DaldaVo.Import;
+using DaldaVo.IO.ACadSharp;
 using DaldaVo.Jobs;
 using LicenseException = DaldaVo.Jobs.LicenseException;
 using ModelContextProtocol;
@@ -217,7 +218,7 @@ public sealed class MiveliaTools(MiveliaMcpContext ctx)
             // rendered.
             ctx.License?.RequireOutput(path);
             var ir = ctx.Store.GetIr(irId);
-            var options = new ExportOptions(engine ?? "acadsharp", version ?? "R2018");
+            var options = new ExportOptions(engine ?? "acadsharp", version ?? AcadWriter.DefaultVersion);
             var format = Exporter.FormatFromPath(path);
             // Files.Save receives the overwrite flag and calls back into Exporter to render into
             // the target it chooses.
